@@ -93,13 +93,14 @@ namespace AlvaVan.poke_Editor.Tests {
             Assert.True(answered == answers.Length, "\"" + answers[Math.Min(answered, answers.Length - 1)].title + "\" was not answered");
         }
 
-        // Lets the pending window events run, then reads what the form shows below its buttons.
-        Bitmap Shown(int rows) {
+        // Lets the pending window events run, then reads the 32 x 32 pixels that the form shows
+        // below its buttons.
+        Bitmap Shown() {
             for (int i = 0; i < 20; i++) {
                 Application.DoEvents();
                 Thread.Sleep(50);
             }
-            Bitmap shot = new Bitmap(32, rows);
+            Bitmap shot = new Bitmap(32, 32);
             using (Graphics g = Graphics.FromImage(shot)) {
                 g.CopyFromScreen(form.PointToScreen(new Point(12, 152)), Point.Empty, shot.Size);
             }
@@ -122,7 +123,7 @@ namespace AlvaVan.poke_Editor.Tests {
                 byte b = pixels[y * 16 + x / 2];
                 return Decoded(palette[x % 2 == 0 ? b & 15 : b >> 4]);
             };
-            AssertSame(expected, Shown(32), "the image on screen");
+            AssertSame(expected, Shown(), "the image on screen");
 
             string png = Path.Combine(dir, "out.png");
             Press("Save_png", ("Save PNG Image as...", png, "Save"));
@@ -151,7 +152,7 @@ namespace AlvaVan.poke_Editor.Tests {
             }
             Press("Open_png", ("Open PNG Image File", png, "Open"));
             Assert.True(form.ClientSize.Height >= 152 + 32, "the window cuts off the imported image");
-            AssertSame((x, y) => colour(colourAt(x, y)), Shown(32), "the imported image on screen");
+            AssertSame((x, y) => colour(colourAt(x, y)), Shown(), "the imported image on screen");
 
             string btx = Path.Combine(dir, "out.btx");
             Press("Save_btx", ("Save BTX File as...", btx, "Save"));
