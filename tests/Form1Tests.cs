@@ -79,7 +79,8 @@ namespace AlvaVan.poke_Editor.Tests {
                         foreach (ComboBox box in Descendants(dialog).OfType<ComboBox>().Where(b => b.DropDownStyle == ComboBoxStyle.DropDown)) {
                             box.Text = answer.path;
                         }
-                        Descendants(dialog).OfType<Button>().First(b => b.Text == answer.button).PerformClick();
+                        // The click runs after this tick, so a form that it opens finds the timer free.
+                        form.BeginInvoke((Action)Descendants(dialog).OfType<Button>().First(b => b.Text == answer.button).PerformClick);
                     } else if (DateTime.Now > deadline) {
                         timer.Stop();
                         foreach (Form open in Application.OpenForms.Cast<Form>().Where(f => f != form).ToList()) {
@@ -135,7 +136,8 @@ namespace AlvaVan.poke_Editor.Tests {
 
         [Fact]
         public void OpenPngThenSaveBtxKeepsTheHeaderAndRebuildsThePalette() {
-            Press("Open_btx", ("Open BTX File", WriteValidBtx(), "Open"));
+            string opened = WriteValidBtx();
+            Press("Open_btx", ("Open BTX File", opened, "Open"));
             // Seventeen colours whose channels carry low bits that packing drops: colour k packs
             // to Word(k). The first row shows colours 0 to 16 in order, so the seventeenth finds
             // no free slot.
@@ -167,6 +169,10 @@ namespace AlvaVan.poke_Editor.Tests {
             for (int k = 0; k < 16; k++) {
                 Assert.Equal(Word(k), BitConverter.ToUInt16(saved, 676 + 2 * k));
             }
+
+            // Saved over the file it was opened from, the BTX keeps that file's header.
+            Press("Save_btx", ("Save BTX File as...", opened, "Save"), ("Save", null, "OK"));
+            Assert.Equal(saved, File.ReadAllBytes(opened));
         }
 
         [Fact]
